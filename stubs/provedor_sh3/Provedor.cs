@@ -151,8 +151,10 @@ namespace provedor_sh3
 			string cnpj = Texto(identificacao, "CpfCnpj");
 			long numero = long.Parse(Texto(identificacao, "Numero"));
 			Nota nota = notas.Find(n => n.Cnpj == cnpj && n.Numero == numero);
-			if (nota == null || nota.Cancelada)
-				return Erro("CancelarNfseResposta", (nota == null) ? "E78" : "E79", "NFS-e " + numero + ((nota == null) ? " não encontrada." : " já cancelada."), "Confira o número da NFS-e.");
+			if (nota == null)
+				return Erro("CancelarNfseResposta", "E78", "NFS-e " + numero + " não encontrada.", "Confira o número da NFS-e.");
+			if (nota.Cancelada)
+				return Erro("CancelarNfseResposta", "E79", "NFS-e " + numero + " já cancelada.", "Confira o número da NFS-e.");
 			nota.Cancelada = true;
 			return "<CancelarNfseResposta xmlns=\"" + NAMESPACE + "\"><RetCancelamento><NfseCancelamento><Confirmacao>" + No(pedido, "Pedido").OuterXml
 				+ "<DataHora>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>";
