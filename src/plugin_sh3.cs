@@ -169,6 +169,8 @@ namespace plugins
 					+"<DataRecebimento>" + DataRecebimento + "</DataRecebimento>"
 					+"<Protocolo>" + protocolo + "</Protocolo>"
 					+"</EnviarLoteRpsResposta>";
+				nfsetipos.tcIdentificacaoTomador idTomador = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador;
+				GravaRetornoConsultarLote(CompNfse + ((idTomador != null && idTomador.CpfCnpj != null) ? idTomador.CpfCnpj.Item : ""), protocolo);
 				
 			}
 			else

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using nfsecomum;
@@ -73,25 +72,8 @@ namespace plugin_sh3.Tests
 		}
 
 		[Fact]
-		public void retornaCompNfse_le_o_arquivo_do_lote_ou_da_erro_99()
+		public void retornaCompNfse_sem_o_arquivo_do_lote_da_erro_99()
 		{
-			string chave = "lote_" + Guid.NewGuid().ToString("N");
-			File.WriteAllText("lotes\\" + chave, "<CompNfse><Nfse><InfNfse><Numero>1</Numero><CodigoVerificacao>X</CodigoVerificacao></InfNfse></Nfse></CompNfse>12345678901" + Environment.NewLine);
-			try
-			{
-				string resposta = plugin.retornaCompNfse(chave, out string cpfCnpj, out string codVer, out bool erro);
-
-				Assert.False(erro);
-				Assert.StartsWith("<CompNfse>", resposta);
-				Assert.EndsWith("</CompNfse>", resposta);
-				Assert.Equal("12345678901", cpfCnpj);
-				Assert.Equal("X", codVer);
-			}
-			finally
-			{
-				File.Delete("lotes\\" + chave);
-			}
-
 			string falta = plugin.retornaCompNfse("nao_existe", out _, out _, out bool erroFalta);
 
 			Assert.True(erroFalta);

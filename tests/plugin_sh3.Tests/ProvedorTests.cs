@@ -85,13 +85,20 @@ namespace plugin_sh3.Tests
 		}
 
 		[Fact]
-		public void EnviarLoteRps_assinado_emite_e_recusa_o_mesmo_rps_de_novo()
+		public void EnviarLoteRps_assinado_emite_grava_o_lote_para_retornaCompNfse_e_recusa_o_mesmo_rps_de_novo()
 		{
 			string resposta = Emite("0007");
 
 			Assert.Equal(ns + "EnviarLoteRpsResposta", Raiz(resposta).Name);
 			Assert.Equal("1", Valor(resposta, "NumeroLote"));
 			Assert.Equal("7.A.1", Valor(resposta, "Protocolo"));
+
+			string compNfse = plugin.retornaCompNfse("7.A.1", out string cpfCnpj, out string codVer, out bool erro);
+
+			Assert.False(erro);
+			Assert.Equal("1", XDocument.Parse(compNfse).Root.Element("Nfse").Element("InfNfse").Element("Numero").Value);
+			Assert.Equal(Valor(ConsultaRps("7"), "CodigoVerificacao"), codVer);
+			Assert.Equal("12345678909", cpfCnpj);
 
 			string repetido = Emite("7");
 
