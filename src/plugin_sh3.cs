@@ -200,7 +200,7 @@ namespace plugins
 							}
 							// Every MensagemRetorno becomes one entry, in document order, and only
 							// the code is trimmed.
-							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + mensagem +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
+							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem) +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
 						}// fim FOR
 					}// fim IF lstRets != null && lstRets.Count>0
 					resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
@@ -317,7 +317,7 @@ namespace plugins
 								else if(nd.LocalName.Equals("Mensagem"))
 									mensagem = nd.InnerText;
 							}
-							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + mensagem +"</Mensagem><Correcao></Correcao></MensagemRetorno>";
+							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem) +"</Mensagem><Correcao></Correcao></MensagemRetorno>";
 						}// fim FOR
 					}// fim IF lstRets != null && lstRets.Count>0
 					resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
@@ -409,7 +409,7 @@ namespace plugins
 								else if(nd.LocalName.Equals("Mensagem"))
 									mensagem = nd.InnerText;
 							}
-							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + mensagem +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
+							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem) +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
 						}// fim FOR
 					}// fim IF lstRets != null && lstRets.Count>0
 					resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
@@ -498,7 +498,7 @@ namespace plugins
 								else if(nd.LocalName.Equals("Mensagem"))
 									mensagem = nd.InnerText;
 							}
-							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + mensagem +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
+							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem) +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
 						}// fim FOR
 					}// fim IF lstRets != null && lstRets.Count>0
 					resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
@@ -603,7 +603,7 @@ namespace plugins
 								else if(nd.LocalName.Equals("Mensagem"))
 									mensagem = nd.InnerText;
 							}
-							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + mensagem +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
+							strErro = strErro + "<MensagemRetorno><Codigo>" + cod.Trim() + "</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(mensagem) +"</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno>";
 						}// fim FOR
 					}// fim IF lstRets != null && lstRets.Count>0
 					resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
@@ -1081,7 +1081,7 @@ namespace plugins
 			if(nfseOrig.PrestadorServico.Endereco.CodigoPais != null && nfseOrig.PrestadorServico.Endereco.CodigoPais != "")
 				nfseDest.EnderecoPrestadorServico.CodigoPais = Int32.Parse(nfseOrig.PrestadorServico.Endereco.CodigoPais.Trim());
 
-			nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
+			nfseDest.EnderecoPrestadorServico.CodigoPaisSpecified = nfseOrig.PrestadorServico.Endereco.CodigoPais != null && nfseOrig.PrestadorServico.Endereco.CodigoPais != "";
 			nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.PrestadorServico.Endereco.Cep;
 			}
 
@@ -1128,32 +1128,32 @@ namespace plugins
 						valOut.ValorServicos = valIn.ValorServicos;
 						valOut.ValorDeducoesSpecified = valIn.ValorDeducoesSpecified;
 						valOut.ValorDeducoes = valIn.ValorDeducoes;
-						valOut.ValorPisSpecified = valOut.ValorPisSpecified;
-						valOut.ValorPis = valOut.ValorPis;
-						valOut.ValorCofinsSpecified = valOut.ValorCofinsSpecified;
-						valOut.ValorCofins = valOut.ValorCofins;
-						valOut.ValorInssSpecified = valOut.ValorInssSpecified;
-						valOut.ValorInss = valOut.ValorInss;
-						valOut.ValorIrSpecified = valOut.ValorIrSpecified;
-						valOut.ValorIr = valOut.ValorIr;
-						valOut.ValorCsllSpecified = valOut.ValorCsllSpecified;
-						valOut.ValorCsll = valOut.ValorCsll;
-						valOut.OutrasRetencoesSpecified = valOut.OutrasRetencoesSpecified;
-						valOut.OutrasRetencoes = valOut.OutrasRetencoes;
-						valOut.ValorIssSpecified = valOut.ValorIssSpecified;
-						valOut.ValorIss = valOut.ValorIss;
-						valOut.AliquotaSpecified = valOut.AliquotaSpecified;
-						valOut.Aliquota = valOut.Aliquota;
-						valOut.DescontoIncondicionadoSpecified = valOut.DescontoIncondicionadoSpecified;
-						valOut.DescontoIncondicionado = valOut.DescontoIncondicionado;
-						valOut.DescontoCondicionadoSpecified = valOut.DescontoCondicionadoSpecified;
-						valOut.DescontoCondicionado = valOut.DescontoCondicionado;
+						valOut.ValorPisSpecified = valIn.ValorPisSpecified;
+						valOut.ValorPis = valIn.ValorPis;
+						valOut.ValorCofinsSpecified = valIn.ValorCofinsSpecified;
+						valOut.ValorCofins = valIn.ValorCofins;
+						valOut.ValorInssSpecified = valIn.ValorInssSpecified;
+						valOut.ValorInss = valIn.ValorInss;
+						valOut.ValorIrSpecified = valIn.ValorIrSpecified;
+						valOut.ValorIr = valIn.ValorIr;
+						valOut.ValorCsllSpecified = valIn.ValorCsllSpecified;
+						valOut.ValorCsll = valIn.ValorCsll;
+						valOut.OutrasRetencoesSpecified = valIn.OutrasRetencoesSpecified;
+						valOut.OutrasRetencoes = valIn.OutrasRetencoes;
+						valOut.ValorIssSpecified = valIn.ValorIssSpecified;
+						valOut.ValorIss = valIn.ValorIss;
+						valOut.AliquotaSpecified = valIn.AliquotaSpecified;
+						valOut.Aliquota = valIn.Aliquota;
+						valOut.DescontoIncondicionadoSpecified = valIn.DescontoIncondicionadoSpecified;
+						valOut.DescontoIncondicionado = valIn.DescontoIncondicionado;
+						valOut.DescontoCondicionadoSpecified = valIn.DescontoCondicionadoSpecified;
+						valOut.DescontoCondicionado = valIn.DescontoCondicionado;
 					}
 					
 					servOut.IssRetido = servIn.IssRetido;
 
-					servOut.ResponsavelRetencaoSpecified = servOut.ResponsavelRetencaoSpecified;
-					servOut.ResponsavelRetencao = servOut.ResponsavelRetencao;
+					servOut.ResponsavelRetencaoSpecified = servIn.ResponsavelRetencaoSpecified;
+					servOut.ResponsavelRetencao = servIn.ResponsavelRetencao;
 
 					servOut.ItemListaServico = servIn.ItemListaServico;
 					servOut.CodigoCnaeSpecified = servIn.CodigoCnaeSpecified;
