@@ -154,16 +154,16 @@ namespace plugins
 
 				// Only the first RPS of the lot is used, matching ConverteGerarNfseEnvio, which
 				// converts only ListaRps[0].
-				string numero = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
+				string serie = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie;
 				// int.Parse drops leading zeros ("00042" becomes "42") and throws FormatException
 				// on a non-numeric RPS number.
-				string serie =  int.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString()+"";
+				string numero =  int.Parse(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero).ToString();
 				string tipo = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo.ToString();
 				
 				// Protocol is the RPS number without leading zeros, then the series, then the
 				// type, joined by dots; ConverteConsultarNfseRpsLoteEnvio splits it back in that
 				// order. Example: Numero "000123", Serie "A", Tipo 1 gives "123.A.1".
-				string protocolo = serie + "." + numero + "." + tipo;
+				string protocolo = numero + "." + serie + "." + tipo;
 				resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
 					+"<NumeroLote>" + envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote + "</NumeroLote>"
 					+"<DataRecebimento>" + DataRecebimento + "</DataRecebimento>"
