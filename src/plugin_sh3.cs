@@ -24,7 +24,7 @@ namespace plugins
 		public void Versao(ref string versao)
 		{
 			// The version reported to the host is VERSAONOVA. VERSAO appears only in log lines.
-			versao = VERSAONOVA.ToString();
+			versao = VERSAONOVA;
 			return;
 		}
 		public void RetornaURLs(ref string producao, ref string homologacao)
@@ -992,8 +992,7 @@ namespace plugins
 			// The protocol is read back as number.series.type, so index 0 must parse as an int and
 			// index 2 as an sbyte. Fewer than three parts throws IndexOutOfRangeException, and a
 			// series containing a dot shifts the type into the wrong slot.
-			string Numero = orig.ConsultarLoteRpsEnvio.Protocolo;
-			string[] dados_protocolo = Numero.Split('.');
+			string[] dados_protocolo = orig.ConsultarLoteRpsEnvio.Protocolo.Split('.');
 
 			int num = Convert.ToInt32(dados_protocolo[0].Trim());
 			dest.IdentificacaoRps.Numero = num.ToString();
