@@ -1236,15 +1236,15 @@ namespace plugins
 			docx.LoadXml(respPrefeitura);
 			
 			string NumeroNota="";
-			XmlNodeList lstCompNfse = docx.GetElementsByTagName("Numero", "*");
+			XmlNodeList lstNumero = docx.GetElementsByTagName("Numero", "*");
 
-			if (lstCompNfse != null && lstCompNfse.Count>0)
+			if (lstNumero != null && lstNumero.Count>0)
 			{
 				if(!Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(cnpj))
 				{
-					NumeroNota = Funcoes.FunGenericas.retornaNumeroNfse(lstCompNfse[0].InnerText);
+					NumeroNota = Funcoes.FunGenericas.retornaNumeroNfse(lstNumero[0].InnerText);
 				}else
-					NumeroNota = lstCompNfse[0].InnerText;
+					NumeroNota = lstNumero[0].InnerText;
 			}
 
 			XmlNodeList lstIdentificacaoRps = docx.GetElementsByTagName("IdentificacaoRps");
@@ -1314,7 +1314,7 @@ namespace plugins
 			XmlNodeList lstMsgRetorno = docmsg.GetElementsByTagName("nfseDadosMsg", "*");
 			XmlNodeList lstMsgRetornoGerarNfseResult = docmsg.GetElementsByTagName("GerarNfseResponse", "*");
 			XmlNodeList lstMsgRetornoConsultarNfsePorRpsResult = docmsg.GetElementsByTagName("ConsultarNfsePorRpsResponse", "*");
-			XmlNodeList lstMsgRetornoGet = docmsg.GetElementsByTagName("GerarNfseResposta", "*");
+			XmlNodeList lstMsgRetornoGerarNfseResposta = docmsg.GetElementsByTagName("GerarNfseResposta", "*");
 			XmlNodeList lstMsgRetornoConsultarNfsePorFaixaResult = docmsg.GetElementsByTagName("ConsultarNfsePorFaixaResponse", "*");
 			XmlNodeList lstMsgRetornoCancelarNfseResult = docmsg.GetElementsByTagName("CancelarNfseResponse", "*");
 
@@ -1334,9 +1334,9 @@ namespace plugins
 				return lstMsgRetornoConsultarNfsePorRpsResult[0].InnerText.Trim();
 				
 			}
-			else if (lstMsgRetornoGet != null && lstMsgRetornoGet.Count>0)
+			else if (lstMsgRetornoGerarNfseResposta != null && lstMsgRetornoGerarNfseResposta.Count>0)
 			{
-				return lstMsgRetornoGet[0].InnerText.Trim();
+				return lstMsgRetornoGerarNfseResposta[0].InnerText.Trim();
 				
 			}
 			else if (lstMsgRetornoConsultarNfsePorFaixaResult != null && lstMsgRetornoConsultarNfsePorFaixaResult.Count>0)
